@@ -1,0 +1,8 @@
+using System;
+
+namespace SbxWizard.Libs.sandbox
+{
+    public delegate void CallBack();
+
+    public delegate void SBXProgressEventHandler(Object sender, ProgressArgs e);
+}
