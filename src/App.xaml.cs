@@ -12,6 +12,8 @@ using System.Threading;
 using System.Security.Principal;
 using SbxWizard.Resources;
 
+[assembly: log4net.Config.XmlConfigurator(Watch = true)]
+
 namespace SbxWizard
 {
     /// <summary>

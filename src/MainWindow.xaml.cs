@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using SbxWizard.Resources;
 using SbxWizard.View;
+using ResultInfo = SbxWizard.View.ResultInfo;
 using SbxWizard.Libs.virtualbox;
 using SbxWizard.Libs.interfaces;
 using System.Threading;
@@ -16,7 +17,6 @@ using Xceed.Wpf.Toolkit.Core;
 using System.Management;
 using log4net;
 using System.Reflection;
-using SbxWizard.Utils;
 
 namespace SbxWizard
 {
@@ -126,8 +126,8 @@ namespace SbxWizard
         {
             this.SpecifyPage.Title = Strings.Wizard_Page_Title_SpecifyPage;
             this.ucSpecifyVM.SpecifyVM_Load();
-            // The VM list is refreshed only for PREPARE. Other actions keep the list they have.
-            if (this.CurrentAction == PrepareAction.PREPARE)
+            // The VM list is refreshed only for CLONE. Other actions keep the list they have.
+            if (this.CurrentAction == PrepareAction.CLONE)
             {
                 this.ucSpecifyVM.Refresh_VMList();
             }
@@ -174,9 +174,9 @@ namespace SbxWizard
             // The export option is cleared on every entry, so a value from an earlier pass through
             // the wizard is never reused.
             MainWindow.CurrentMainWindow.ucExportOVA.cbExportDDDimage.IsChecked = false;
-            // The temporary VM is kept after export only when a PREPARE action worked on the
+            // The temporary VM is kept after export only when a CLONE action worked on the
             // user's VM in place, without cloning. A clone, or any other action, is deleted.
-            if (this.CurrentAction == PrepareAction.PREPARE)
+            if (this.CurrentAction == PrepareAction.CLONE)
             {
                 if (!this.NeedClone)
                 {
@@ -563,7 +563,7 @@ namespace SbxWizard
             View.ResultInfo.ProcessingResult.SbxResult.ExportErrMsg = Strings.UC_ProcessingResult_Export_VBOX_E_IPRT_ERROR;
             this.ucGenerateOVA.ucProcessingOVA.Visibility = Visibility.Hidden;
             this.ucGenerateOVA.ucPrepareOVAResult.Visibility = Visibility.Visible;
-            this.ucGenerateOVA.ucPrepareOVAResult.PrepareResult_Loaded();
+            this.ucGenerateOVA.ucPrepareOVAResult.Result_Loaded();
         }
 
         private void TestPrepareResult()
@@ -572,7 +572,7 @@ namespace SbxWizard
             View.ResultInfo.ProcessingResult.SbxResult.ExportErrMsg = "It is test error messages";
             this.ucPrepareVM.ucProcessingSBX.Visibility = Visibility.Hidden;
             this.ucPrepareVM.ucPrepareResult.Visibility = Visibility.Visible;
-            this.ucPrepareVM.ucPrepareResult.PrepareResult_Loaded();
+            this.ucPrepareVM.ucPrepareResult.Result_Loaded();
         }
 
         private void TestExportOVAPage()

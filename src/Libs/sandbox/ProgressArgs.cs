@@ -17,5 +17,10 @@ namespace SbxWizard.Libs.sandbox
             iPercentage = -1;
             this.szMsg = message;
         }
+        public ProgressArgs(int percentage, string message)
+        {
+            iPercentage = percentage;
+            this.szMsg = message;
+        }
     }
 }

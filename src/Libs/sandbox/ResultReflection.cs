@@ -37,7 +37,7 @@ namespace SbxWizard.Libs.sandbox
             {
                 try
                 {
-                    return AllValidations.Where(v => ((v.category & Results.Category.Softwares)>0))
+                    return AllValidations.Where(v => ((v.category & Results.Category.Software)>0))
                                  .Where(v => (v.category & Results.Category.OfficeApp) == 0).ToList();
                 }
                 catch (Exception)

@@ -1504,10 +1504,9 @@ namespace SbxWizard.Libs.sandbox
                 foreach ( KeyValuePair<string,Validation> pair in MSofficeApps)
                 {
                     var name = pair.Key;
-                    // The last four characters of the key act as the version. For example,
-                    // "MSWord2016" gives "2016", while "MSWord365" gives "d365". The 2003 and 2007
-                    // suites are excluded from the per-version licence check.
-                    var appVersion = name.Substring(name.Length - 4);
+                    // The key ends with its version, e.g. "MSWord2016" gives "2016" and "MSWord365"
+                    // gives "365". The 2003 and 2007 suites are excluded from the per-version licence check.
+                    var appVersion = OfficeConsts.officeVers.First(v => name.EndsWith(v));
                     var item = pair.Value;
                     if (item.Valid && appVersion != "2003" && appVersion != "2007")
                     {

@@ -7,9 +7,7 @@ using System.Threading;
 using log4net;
 
 using System.Reflection;
-using SbxWizard.Config;
 using System.Xml.Serialization;
-using SbxWizard.Sandbox;
 using SbxWizard.Libs.sandbox;
 using SbxWizard.Libs.virtualbox.VBoxExcepstion;
 using System.Text.RegularExpressions;
@@ -339,9 +337,8 @@ namespace SbxWizard.Libs.virtualbox
         {
             // tempvmid is never used; TempVMGuid holds a timestamp-based name, not a GUID.
             Guid tempvmid = Guid.NewGuid();
-            // The name has one-second resolution and a 12-hour "hh", so two clones in the same
-            // second, or twelve hours apart at the same clock time, get the same name.
-            TempVMGuid = string.Format("VATool-{0:yyyyMMddhhmmss}", DateTime.Now);
+            // The name has one-second resolution, so two clones in the same second get the same name.
+            TempVMGuid = string.Format("VATool-{0:yyyyMMddHHmmss}", DateTime.Now);
 
             string[] arg_vm_clone =
             {
@@ -361,7 +358,7 @@ namespace SbxWizard.Libs.virtualbox
         public void ImportOVA(string sourcevm)
         {
             Guid tempvmid = Guid.NewGuid();
-            TempVMGuid = string.Format("VATool-{0:yyyyMMddhhmmss}", DateTime.Now);
+            TempVMGuid = string.Format("VATool-{0:yyyyMMddHHmmss}", DateTime.Now);
 
             string[] arg_vm_import =
             {
@@ -641,7 +638,7 @@ namespace SbxWizard.Libs.virtualbox
 
                 // The rule is always named vaiptssh, so RemoveNATForwardingRule deletes it by that
                 // name, and adding it again while it exists fails.
-                string nfr = string.Format("\"vaiptssh,tcp,,{0},,{1}\"",hostPort,vmPort);
+                string nfr = string.Format("vaiptssh,tcp,,{0},,{1}",hostPort,vmPort);
                 arg_list.Add(new[] { "modifyvm", sourcevm, "--natpf1", nfr });
 
                 ModfiyVM(sourcevm, arg_list);

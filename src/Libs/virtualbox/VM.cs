@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using SbxWizard.Libs.sandbox;
 using System.Threading;
-using SbxWizard.Libs.virtualbox.Virtualbox;
 using System.Text;
 
 namespace SbxWizard.Libs.virtualbox
@@ -109,9 +108,10 @@ namespace SbxWizard.Libs.virtualbox
         {
             get
             {
+                // showvminfo prints no CurrentSnapshotName for a VM without snapshots.
                 return VMInfo
                     .Where(k => k.Key.Contains(VM.CURRENTSNAPSHOTNAME))
-                    .Select(k => k.Value.Replace("\"", "").ToLower()).First();
+                    .Select(k => k.Value.Replace("\"", "").ToLower()).FirstOrDefault();
             }
         }
 
@@ -1738,9 +1738,6 @@ namespace SbxWizard.Libs.virtualbox
                                 }
                             }
                             oVBoxManage.ApplyVMSetting(this.VMName, setting);
-                            // The recorded value is read from VMInfo, which is not refreshed after
-                            // the apply call, so it holds the value from before this change.
-                            CurrentVMSetting.Value = VMInfo[setting.Item].Replace("\"", "");
                         }
                         CurrentVMSetting.Validated = true;
                         this.CurrentVMSettings.Add(CurrentVMSetting);

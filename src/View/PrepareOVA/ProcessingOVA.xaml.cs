@@ -419,9 +419,9 @@ namespace SbxWizard.View.PrepareOVA
                 {
                     SbxResult.ExportErrMsg = Strings.UC_ProcessingResult_ExportFaild_Message;
                 }
-                else if (e.Error.Message.Contains(VBoxError.VBOX_E_FILE_ERROR))
+                else if (e.Error.Message.Contains(VBoxError.VBOX_E_IPRT_ERROR))
                 {
-                    SbxResult.ExportErrMsg = Strings.UC_ProcessingResult_Export_VBOX_E_VM_ERROR;
+                    SbxResult.ExportErrMsg = Strings.UC_ProcessingResult_Export_VBOX_E_IPRT_ERROR;
                 }
                 else if (e.Error.Message.Contains(VBoxError.VBOX_E_OBJECT_IN_USE))
                 {

@@ -131,7 +131,7 @@ namespace SbxWizard.View.PrepareSBX
         public PrepareAction CurrentAction { get { if (Application.Current.Resources.Contains("CurrentAction")) return (PrepareAction)Application.Current.Resources["CurrentAction"]; else return PrepareAction.NOTHING; } }
         public bool NeedClone { get { if (Application.Current.Resources.Contains("NeedClone")) return (bool)Application.Current.Resources["NeedClone"]; else return false; } }
         public string TargetVM { get { if (Application.Current.Resources.Contains("TargetVM")) return (string)Application.Current.Resources["TargetVM"]; else return string.Empty; } }
-        public bool EanbleAntiEvasion { get { return true; } }
+        public bool EanbleAntiEvasion { get { if (Application.Current.Resources.Contains("EanbleAntiEvasion")) return (bool)Application.Current.Resources["EanbleAntiEvasion"]; else return false; } }
         #endregion
 
         public string AsycChangTbDetailStatus
@@ -400,10 +400,10 @@ namespace SbxWizard.View.PrepareSBX
             }
             finally
             {
-                VM oCleanupVM = new VM(vBoxManage);
-                if (oCleanupVM.VMInfo != null && oCleanupVM is WindowsVM)
+                // The VAIPT NAT network that WindowsVM adds is no longer needed once the run ends.
+                if (SbxResult.osCategory == Results.OSCategory.Windows)
                 {
-                    oCleanupVM.removeVAIPTNetwork();
+                    new VM(vBoxManage).removeVAIPTNetwork();
                 }
             }
         }
@@ -413,8 +413,9 @@ namespace SbxWizard.View.PrepareSBX
             _log.Info(string.Format("Start to do optimize hardware {0}", TempVMName));
             AsycChangTbDetailStatus = Strings.UC_ProcessingSBX_Optimize_HW;
             AsycChangTbDetailStatus = Environment.NewLine;
-            // Windows guests are switched to NAT before the hardware profile is applied.
-            if (oVM is WindowsVM) { oVM.applyNATNetwork(); }
+            // Windows guests keep a snapshot from before the hardening, which reset_antievasion
+            // restores when the guest loses its activation.
+            if (oVM is WindowsVM) { oVM.takeSnapshot(ANTIEVATION_SNP_NAME); }
             AnitEvasion oAntiplan = new AnitEvasion(oVM);
             oAntiplan.applyHWSpec();
 
@@ -486,8 +487,7 @@ namespace SbxWizard.View.PrepareSBX
             oVM.ISOFile = Plugin.ActivationISOFile;
             try
             {
-                // 480 seconds, which is 8 minutes, as the inline note states.
-                oVM.VM_ActChk(480); // limit to 8 mins
+                oVM.VM_ActChk(480); // 480 polls of 5 s
             }
             catch (Exception)
             {
@@ -509,6 +509,7 @@ namespace SbxWizard.View.PrepareSBX
             if (SbxResult.CheckSandboxActivation(oVM))
             {
                 SbxResult.IsActivationSuccess = true;
+                oVM.removeSnapshot(ANTIEVATION_SNP_NAME);
                 dettachVM(oVM);
             }
             else
@@ -517,7 +518,7 @@ namespace SbxWizard.View.PrepareSBX
             }
         }
 
-        private void skip_activationchk(VM oVM)
+        public void skip_activationchk(VM oVM)
         {
             oVM.refreshVMOutput();
             SbxResult.SkipSandboxActionCheck(oVM);
@@ -525,7 +526,7 @@ namespace SbxWizard.View.PrepareSBX
             oVM.removeSnapshot(ANTIEVATION_SNP_NAME);
         }
 
-        private void reset_antievasion(VM oVM)
+        public void reset_antievasion(VM oVM)
         {
             // Order matters: the VM returns to the snapshot taken before hardening, the hardware
             // spec is reset, and only then is the snapshot removed.
@@ -543,14 +544,7 @@ namespace SbxWizard.View.PrepareSBX
 
         private void mWorker_sbx_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // The hh format specifier gives a 12-hour clock with no AM/PM marker.
-            CompletedTime = string.Format("{0:yyyy-MM-dd hh:mm:ss}", System.DateTime.Now);
-            Report tempReport = null;
-            if (SbxResult.osCategory == Results.OSCategory.Windows)
-                tempReport = new WindowsReport();
-            else if (SbxResult.osCategory == Results.OSCategory.Linux)
-                tempReport = new LinuxReport();
-            tempReport.SbxResult = this.SbxResult;
+            CompletedTime = string.Format("{0:yyyy-MM-dd HH:mm:ss}", System.DateTime.Now);
 
             // The checks go from most specific to least specific. A run that ended with no error
             // and no cancellation is the only one marked successful.

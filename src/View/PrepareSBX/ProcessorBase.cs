@@ -6,7 +6,6 @@ using SbxWizard.Libs.interfaces;
 using SbxWizard.Libs.sandbox;
 using SbxWizard.Libs.virtualbox;
 using SbxWizard.Libs.virtualbox.VMExcepstion;
-using SbxWizard.Properties;
 using SbxWizard.Resources;
 using System;
 using System.IO;
@@ -395,7 +394,7 @@ namespace SbxWizard.View.PrepareSBX
                 }
                 else if(oVM is LinuxVM)
                 {
-                    if(processSBX.SbxResult.ErrMsg == string.Empty)
+                    if(string.IsNullOrEmpty(processSBX.SbxResult.ErrMsg))
                     { 
                         processSBX.SbxResult.ErrMsg = Strings.UC_ProcessingSBX_No_Execution_Error;
                     }

@@ -310,7 +310,7 @@ namespace SbxWizard.View.ResultInfo
                 // An item is drawn only when it has a raw value or a non-default severity. Skipped
                 // items still add an empty RowDefinition, so the grid row index stays in step with
                 // i.
-                if (!string.IsNullOrEmpty(item._value) || item.Severity != Results.Severity.DEFAULT)
+                if (!string.IsNullOrEmpty(item._value) || item.Severity != Results.Severity.INFO)
                 {
                     Label lb = new Label();
                     TextBlock row = new TextBlock();
