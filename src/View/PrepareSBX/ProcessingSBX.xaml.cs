@@ -400,10 +400,10 @@ namespace SbxWizard.View.PrepareSBX
             }
             finally
             {
-                // The VAIPT NAT network that WindowsVM adds is no longer needed once the run ends.
-                if (SbxResult.osCategory == Results.OSCategory.Windows)
+                VM oCleanupVM = new VM(vBoxManage);
+                if (oCleanupVM.VMInfo != null && oCleanupVM is WindowsVM)
                 {
-                    new VM(vBoxManage).removeVAIPTNetwork();
+                    oCleanupVM.removeVAIPTNetwork();
                 }
             }
         }
@@ -413,9 +413,9 @@ namespace SbxWizard.View.PrepareSBX
             _log.Info(string.Format("Start to do optimize hardware {0}", TempVMName));
             AsycChangTbDetailStatus = Strings.UC_ProcessingSBX_Optimize_HW;
             AsycChangTbDetailStatus = Environment.NewLine;
-            // Windows guests keep a snapshot from before the hardening, which reset_antievasion
-            // restores when the guest loses its activation.
-            if (oVM is WindowsVM) { oVM.takeSnapshot(ANTIEVATION_SNP_NAME); }
+            // Windows guests are switched to NAT before the hardware profile is applied, and keep
+            // the snapshot taken before hardening, which reset_antievasion restores.
+            if (oVM is WindowsVM) { oVM.applyNATNetwork(); oVM.takeSnapshot(ANTIEVATION_SNP_NAME); }
             AnitEvasion oAntiplan = new AnitEvasion(oVM);
             oAntiplan.applyHWSpec();
 
@@ -509,7 +509,6 @@ namespace SbxWizard.View.PrepareSBX
             if (SbxResult.CheckSandboxActivation(oVM))
             {
                 SbxResult.IsActivationSuccess = true;
-                oVM.removeSnapshot(ANTIEVATION_SNP_NAME);
                 dettachVM(oVM);
             }
             else

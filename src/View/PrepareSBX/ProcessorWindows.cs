@@ -48,7 +48,7 @@ namespace SbxWizard.View.PrepareSBX
 
         /// <summary>
         /// NIC 1 joins the VAIPT NAT network that the VM constructor adds while the tools run;
-        /// process puts it back on NAT before the hardening.
+        /// doAntievasion puts it back on NAT.
         /// </summary>
         protected override void prepareVMSettingNetwork()
         {
@@ -95,7 +95,6 @@ namespace SbxWizard.View.PrepareSBX
                 validateVM();
 
                 stopVM();
-                oVM.applyNATNetwork();
                 doAntiEvasion();
                 processSBX.nextStage();
             }
