@@ -1262,6 +1262,7 @@ namespace SbxWizard.Libs.sandbox
             //validate BindSMB
             //<bindSMB:true
             BindSMB.CheckedResult = oVM.isBindSamba;
+            BindSMB.Valid = (bool)BindSMB.CheckedResult;
             BindSMB.Value = oVM.isBindSamba ? "Enabled" : "Disabled";
             if (!BindSMB.Valid)
             {
