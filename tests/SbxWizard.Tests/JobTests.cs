@@ -241,6 +241,26 @@ namespace SbxWizard.Tests
         }
 
         [Fact]
+        public void Cancel_StopsTheNextCommandOnce()
+        {
+            string name = Imported();
+            VBoxAPI.IsCancel = true;
+            Assert.Throws<SbxWizard.Libs.virtualbox.VBoxExcepstion.VBoxCancelException>(() => VBox.StartVM(name));
+            Assert.False(VBoxAPI.IsCancel);
+            Assert.False(new VM(VBox, name).isRunning());
+        }
+
+        [Fact]
+        public void CloseWhileNotActivated_DetachesTheSerialPort()
+        {
+            var vm = new VM(VBox, Imported());
+            vm.AttachSerialPort();
+            VBox.DetachSerialPort(vm.VMName);
+            vm.refreshInfo();
+            Assert.Equal("\"off\"", vm.VMInfo["uart1"]);
+        }
+
+        [Fact]
         public void DddPackage_WrapsTheOvaWithItsJson()
         {
             string plugin = Path.Combine(Directory.GetCurrentDirectory(), "plugin");
