@@ -229,8 +229,6 @@ static class Program
         switch (cmd)
         {
             case "-version":
-            case "--version":
-            case "-v":
                 Console.WriteLine(Version);
                 return;
             case "list":
@@ -290,7 +288,7 @@ static class Program
                 StorageAttach(m, m.Controller(Opt(a, "--storagectl")), Opt(a, "--port") ?? "0", Opt(a, "--device") ?? "0", Opt(a, "--type"), Opt(a, "--medium"));
                 break;
             case "sharedfolder":
-                SharedFolder(m, a[1], Opt(a, "--name"), Opt(a, "--hostpath"));
+                SharedFolder(m, a[1], Opt(a, "--name"));
                 break;
             case "snapshot":
                 Snapshot(m, a[2], a[3]);
@@ -718,19 +716,11 @@ static class Program
             ((XmlElement)dev.AppendChild(m.Doc.CreateElement("Image"))).SetAttribute("uuid", image.GetAttribute("uuid"));
     }
 
-    static void SharedFolder(Machine m, string op, string name, string hostPath)
+    static void SharedFolder(Machine m, string op, string name)
     {
         m.Unlocked();
         var folder = m.All("SharedFolder").FirstOrDefault(f => f.GetAttribute("name") == name);
-        if (op == "add")
-        {
-            if (folder != null)
-                throw new VBoxException("VBOX_E_OBJECT_IN_USE", "MachineWrap", string.Format("Shared folder named '{0}' already exists", name));
-            folder = (XmlElement)m.Hw.AppendChild(m.Doc.CreateElement("SharedFolder"));
-            folder.SetAttribute("name", name);
-            folder.SetAttribute("hostPath", hostPath);
-        }
-        else if (op == "remove")
+        if (op == "remove")
             m.Hw.RemoveChild(folder ?? throw new VBoxException("VBOX_E_OBJECT_NOT_FOUND", "MachineWrap", string.Format("Could not find a shared folder named '{0}'.", name)));
         else
             throw VBoxException.Syntax(string.Format("Invalid parameter '{0}'", op));
