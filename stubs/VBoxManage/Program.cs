@@ -171,15 +171,13 @@ static class Program
 
     static readonly Dictionary<string, string> Aliases = new Dictionary<string, string>
     {
-        { "clipboard-mode", "clipboard" }, { "usbohci", "usb" }, { "usb-ohci", "usb" }, { "usbehci", "ehci" },
-        { "usb-ehci", "ehci" }, { "usbxhci", "xhci" }, { "usb-xhci", "xhci" }, { "audio-driver", "audio" },
-        { "mouse", "hidpointing" }, { "keyboard", "hidkeyboard" }
+        { "usbehci", "ehci" }, { "usbxhci", "xhci" }, { "mouse", "hidpointing" }, { "keyboard", "hidkeyboard" }
     };
 
     // modifyvm values that showvminfo words differently, by "flag value".
     static readonly Dictionary<string, string> Values = new Dictionary<string, string>
     {
-        { "mouse ps2", "ps2mouse" }, { "mouse usb", "usbmouse" }, { "keyboard ps2", "ps2kbd" }, { "keyboard usb", "usbkbd" }
+        { "mouse ps2", "ps2mouse" }, { "keyboard ps2", "ps2kbd" }
     };
 
     static readonly Dictionary<string, string> TpmTypes = new Dictionary<string, string>
@@ -294,10 +292,10 @@ static class Program
                 Snapshot(m, a[2], a[3]);
                 break;
             case "clonevm":
-                CloneVM(m, Opt(a, "--name") ?? m.Name + " Clone", a.Contains("--register"));
+                CloneVM(m, Opt(a, "--name"), a.Contains("--register"));
                 return;
             case "export":
-                Export(m, Opt(a, "-o") ?? Opt(a, "--output"));
+                Export(m, Opt(a, "-o"));
                 return;
             case "unregistervm":
                 UnregisterVM(m, a.Contains("--delete"));
@@ -589,8 +587,6 @@ static class Program
                 v.Add(a[i++]);
             if (flag == "name")
                 Rename(m, v[0]);
-            else if (flag == "ostype")
-                m.M.SetAttribute("OSType", v[0]);
             else if (flag == "hardwareuuid")
                 m.Hw.SetAttribute("uuid", "{" + v[0].Trim('{', '}') + "}");
             else if (flag == "tpm-type")
@@ -623,17 +619,13 @@ static class Program
             else if (Regex.IsMatch(flag, "^uartmode[0-9]$"))
                 m.Set(flag, string.Join(",", v), "uart" + flag.Substring(8));
             else
-                m.Set(Key(m, flag), v.Count == 0 ? "" : Values.ContainsKey(flag + " " + v[0]) ? Values[flag + " " + v[0]] : v[0], Regex.Replace(flag, "^(nat-network|bridgeadapter|intnet|hostonlyadapter)([0-9])$", "natnet$2"));
+                m.Set(Key(flag), v.Count == 0 ? "" : Values.ContainsKey(flag + " " + v[0]) ? Values[flag + " " + v[0]] : v[0], Regex.Replace(flag, "^nat-network([0-9])$", "natnet$1"));
         }
     }
 
-    // The showvminfo key a modifyvm flag sets: its own name, or the name without dashes ("nested-paging" shows as
-    // nestedpaging) or with underscores ("audio-out" as audio_out), or one of the aliases.
-    static string Key(Machine m, string flag)
+    // The showvminfo key a modifyvm flag sets: one of the aliases, else its own name.
+    static string Key(string flag)
     {
-        foreach (string k in new[] { flag, flag.Replace("-", ""), flag.Replace("-", "_") })
-            if (m.Setting(k) != null)
-                return k;
         return Aliases.ContainsKey(flag) ? Aliases[flag] : flag;
     }
 
@@ -846,7 +838,7 @@ static class Program
         Console.Error.WriteLine(Progress);
         Console.WriteLine("Interpreting {0}...", Path.GetFullPath(ova));
         Console.WriteLine("OK.");
-        Machine m = Create(name ?? Attr(vm, "name") ?? Path.GetFileNameWithoutExtension(ova), os);
+        Machine m = Create(name, os);
         m.Hw.SetAttribute("uuid", !string.IsNullOrEmpty(Attr(hw, "uuid")) ? Attr(hw, "uuid") : Attr(vm, "uuid") ?? m.M.GetAttribute("uuid"));
         var disks = new Dictionary<string, string>();
         foreach (XmlElement d in ovf.SelectNodes("//*[local-name()='Disk']"))
