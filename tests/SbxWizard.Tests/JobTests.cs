@@ -171,6 +171,31 @@ namespace SbxWizard.Tests
         }
 
         [Fact]
+        public void WindowsGuest_ToolWaitEndsAtTheEndMarkerOrAPendingCancel()
+        {
+            string name = Imported();
+            var vm = new WindowsVM(VBox, name) { SerialOuputFile = new Serialport(name).SpecifiedOuputFileLocation, ISOFile = Path.Combine(Home, "act.iso") };
+            File.WriteAllText(vm.ISOFile, "");
+            try
+            {
+                File.WriteAllLines(vm.SerialOuputFile, new[] { "ACTSTART", "ACTEND" });
+                vm.VM_ActChk(60);
+                Assert.True(vm.isRunning());
+
+                // The tool has started and not ended: only a cancel, set while the wait polls, can end it before 60 s.
+                File.WriteAllLines(vm.SerialOuputFile, new[] { "ACTSTART" });
+                var cancel = System.Threading.Tasks.Task.Delay(8000).ContinueWith(t => VBoxAPI.IsCancel = true);
+                Assert.Throws<SbxWizard.Libs.virtualbox.VBoxExcepstion.VBoxCancelException>(() => vm.VM_ActChk(60));
+                cancel.Wait();
+            }
+            finally
+            {
+                VBoxAPI.IsCancel = false;
+                File.Delete(vm.SerialOuputFile);
+            }
+        }
+
+        [Fact]
         public void LinuxGuest_RecognizedFromTheVMsType_ThenValidated()
         {
             string name = Imported("Ubuntu_64");

@@ -93,40 +93,48 @@ namespace SbxWizard.Libs.virtualbox
 
         public override void VM_PreChk(int timeout)
         {
-            waitForTool(timeout, () => isDETACHPRECHECK);
+            waitForTool(timeout, () => IsPrecheckLaunched, () => isDETACHPRECHECK);
         }
 
         public override void VM_SysChk(int timeout, CallBack callback = null)
         {
-            waitForTool(timeout, () => isEND, callback);
+            waitForTool(timeout, () => isValidationLaunched, () => isEND, callback);
         }
 
         public override void VM_ActChk(int timeout)
         {
-            waitForTool(timeout, () => isACTEND);
+            waitForTool(timeout, () => isACTSTART, () => isACTEND);
         }
 
         /// <summary>
-        /// Attaches ISOFile, starts the VM when it is not running, then reads the output every 5 s
-        /// until the tool's end marker; timeout counts polls, not seconds.
+        /// Attaches ISOFile, starts the VM when it is not running, then every 5 s asks VirtualBox
+        /// for the VM's state, so that a pending cancel ends the wait, and reads the output until
+        /// the tool's end marker; timeout counts seconds. Until the tool's start marker appears,
+        /// the ISO is attached again on each poll, so a missed autoplay is given another chance.
         /// </summary>
-        private void waitForTool(int timeout, Func<bool> isToolEnd, CallBack callback = null)
+        private void waitForTool(int timeout, Func<bool> isToolStart, Func<bool> isToolEnd, CallBack callback = null)
         {
+            DateTime deadline = DateTime.Now.AddSeconds(timeout);
             attachISO();
             if (!isRunning())
             {
                 start("");
             }
-            for (int i = 0; i < timeout; i++)
+            while (DateTime.Now < deadline)
             {
                 System.Threading.Thread.Sleep(5 * 1000);
+                refreshInfo();
                 refreshVMOutput();
                 if (isToolEnd())
                 {
                     return;
                 }
+                if (!isToolStart())
+                {
+                    attachISO();
+                }
                 // The callback runs once, when the tool asks for its ISO to be detached.
-                if (callback != null && isDETACHISO)
+                else if (callback != null && isDETACHISO)
                 {
                     callback();
                     callback = null;

@@ -487,7 +487,8 @@ namespace SbxWizard.View.PrepareSBX
             oVM.ISOFile = Plugin.ActivationISOFile;
             try
             {
-                oVM.VM_ActChk(480); // 480 polls of 5 s
+                // 480 seconds, which is 8 minutes, as the inline note states.
+                oVM.VM_ActChk(480); // limit to 8 mins
             }
             catch (Exception)
             {
