@@ -102,8 +102,10 @@ namespace SbxWizard
         {
             this.mainWizard.CancelButtonContent = Strings.Wizard_Cancel;
             this.mainWizard.CanFinish = true;
-            // Cancel is disabled on the start page, and CanFinish is enabled.
+            // Cancel is disabled on the start page, and CanFinish is enabled. Next is enabled
+            // again, as the export pages disable it before "Back to Home" leads here.
             this.mainWizard.CanCancel = false;
+            this.mainWizard.CanSelectNextPage = true;
             _log.Info(String.Format("VAIPT version:{0}", this.ucViewStartInfo.CurrentVersion));
         }
 

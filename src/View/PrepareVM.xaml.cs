@@ -82,9 +82,11 @@ namespace SbxWizard.View
                     this.ucPrepareResult.wpRcovery.Visibility = Visibility.Visible;
                 }
             }
-            // A skip or reset request is used by one run only.
+            // A skip or reset request is used by one run only, and after a retry the wizard's
+            // action is again the one the preparation began with.
             sbxResult.IsSkipActivation = false;
             sbxResult.IsResetActivation = false;
+            Application.Current.Resources["CurrentAction"] = sbxResult.CurrentAction;
 
             if (Complete != null)
             {

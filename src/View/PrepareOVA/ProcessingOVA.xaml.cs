@@ -437,7 +437,7 @@ namespace SbxWizard.View.PrepareOVA
                 }
                 else if (e.Error.Message.Contains(VBoxError.VBOX_E))
                 {
-                    SbxResult.ErrMsg = Strings.Vbox_Error_FindSupport;
+                    SbxResult.ExportErrMsg = Strings.Vbox_Error_FindSupport;
                 }
             }
             else if (e.Error != null)

@@ -284,6 +284,7 @@ namespace SbxWizard.View.PrepareSBX
                     else if (CurrentAction == PrepareAction.RETRY)
                     {
                         _log.Info("Start to retry the validate...");
+                        SbxResult.IsSuccess = false;
 
                         //stop vm if running
                         vBoxManage.GracefulShutdown(TempVMName);
@@ -322,7 +323,9 @@ namespace SbxWizard.View.PrepareSBX
 
                     processor = new ProcessorWindows(oWorkaround);
                     SbxResult.osCategory = Results.OSCategory.Windows;
-                    SbxResult.OSType = new Results.Validation(Strings.Report_SW_Windows, Results.Category.OS, Results.Severity.SERIOUS);
+                    // A Skip retry keeps the OS that its activation run read.
+                    if (!SbxResult.IsSkipActivation)
+                        SbxResult.OSType = new Results.Validation(Strings.Report_SW_Windows, Results.Category.OS, Results.Severity.SERIOUS);
                 }
                 else if (LinuxVM.recognize(VMOSType))
                 {
@@ -373,9 +376,10 @@ namespace SbxWizard.View.PrepareSBX
             {
                 if (ex is VBoxManageException || ex is VBoxCancelException)
                 {
-                    // A user cancellation returns normally instead of rethrowing, so the inner
-                    // worker completes without an error.
-                    if (VBoxAPI.IsCancel)
+                    // A cancel (the VBoxCancelException itself, or a VBox failure while IsCancel is
+                    // still set) returns normally instead of rethrowing, so the inner worker
+                    // completes without an error.
+                    if (ex is VBoxCancelException || VBoxAPI.IsCancel)
                     {
                         _log.Info("Cancel the current job:" + ex.Message);
                         VBoxAPI.IsCancel = false;

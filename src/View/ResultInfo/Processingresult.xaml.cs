@@ -287,8 +287,12 @@ namespace SbxWizard.View.ResultInfo
                 reportItems.Remove("TargetVMName");
             }
 
-            // report is null when osCategory is neither Windows nor Linux, so this call expects
-            // one of those two categories to be set.
+            // report is null when the run failed before the OS was known: the page keeps the
+            // message set above and shows no rows.
+            if (report == null)
+            {
+                return;
+            }
             var generateReport = report.GenerateReport(reportItems);
 
             // The label column sizes to the widest label, and the value column takes the remaining
