@@ -141,6 +141,8 @@ namespace SbxWizard.View
             rbImportOVA.IsEnabled = false;
             imLoading.Visibility = Visibility.Visible;
             mWorker = new BackgroundWorker();
+            // The completed handler calls CancelAsync when listing fails.
+            mWorker.WorkerSupportsCancellation = true;
             mWorker.DoWork += new DoWorkEventHandler(processingSBX_DoWork);
             mWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(mWorker_sbx_RunWorkerCompleted);
             mWorker.RunWorkerAsync();

@@ -243,6 +243,10 @@ namespace SbxWizard.Tests
             new AnitEvasion(vm).resetHWSpec();
             Assert.Empty(extradata());
             Assert.Equal(0, brandLeaves());
+
+            // The pre-hardening snapshot, which a reset restores, is taken on a VM with no snapshot yet.
+            Assert.True(vm.takeSnapshot("vaipthwchanged"));
+            Assert.Equal("vaipthwchanged", vm.CurrentSnapshotName);
         }
 
         [Fact]

@@ -86,6 +86,19 @@ namespace SbxWizard.Tests
             VBox.StopVM("A00");
             VBox.ShowVMInfo("A00");
             Assert.Equal("\"poweroff\"", VBox.DicVMInfo["VMState"]);
+
+            // An unknown machine is not taken as stopped, by the info read before or by none.
+            Assert.Throws<VBoxManageException>(() => VBox.StopVM("nope"));
+            Assert.Throws<VBoxManageException>(() => new VBoxManage(Bin).StopVM("nope"));
+        }
+
+        [Fact]
+        public void Run_KeepsEveryLineOfBothStreams()
+        {
+            // stdout and stderr lines arrive on two threads at once, as VBoxManage's output and progress do.
+            var api = new API();
+            api.Run(null, "/bin/sh", 1, "-c", "for i in $(seq 3000); do echo out$i; echo err$i >&2; done");
+            Assert.Equal(6000, api.OutTextCollection.Count);
         }
 
         [Fact]

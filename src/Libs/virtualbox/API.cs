@@ -98,11 +98,12 @@ namespace SbxWizard.Libs.virtualbox
             if (string.IsNullOrEmpty(exe))
                 throw new FileNotFoundException();
 
-            // Without a callback, lines gather in OutputText, cleared first.
+            // Without a callback, lines gather in OutputText, cleared first. stdout and stderr
+            // arrive on separate threads, so each line is added under a lock.
             if (output == null)
             {
                 CleanOutPutText();
-                output = x => { OutputText = x; };
+                output = x => { lock (listouttext) { OutputText = x; } };
             }
 
             OutputText = string.Empty;

@@ -341,6 +341,8 @@ namespace SbxWizard.Libs.virtualbox
                         attachISO();
                         refreshInfo();
                         SSH.execute("cd /tmp/validation_scripts && bash SandboxValidationTool.sh --install-missing-pkg");
+                        // The checks below read what the install wrote.
+                        refreshVMOutput();
                     }
                     // Install failure ends validation normally; the caller inspects the output.
                     if (isINSTALLFAIL)

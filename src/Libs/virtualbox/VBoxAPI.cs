@@ -55,12 +55,14 @@ namespace SbxWizard.Libs.virtualbox
                 string vbox_home = string.Empty;
                 string keyName = @"SOFTWARE\Oracle\VirtualBox";
                 RegistryKey hkml = Registry.LocalMachine;
-                RegistryKey software = hkml.OpenSubKey(keyName);
-                if (software != null)
+                using (RegistryKey software = hkml.OpenSubKey(keyName))
                 {
-                    // Throws NullReferenceException if the key exists but has no InstallDir value;
-                    // a missing key gives an empty home.
-                    vbox_home = software.GetValue("InstallDir").ToString();
+                    if (software != null)
+                    {
+                        // Throws NullReferenceException if the key exists but has no InstallDir
+                        // value; a missing key gives an empty home.
+                        vbox_home = software.GetValue("InstallDir").ToString();
+                    }
                 }
                 return vbox_home;
             }

@@ -79,7 +79,7 @@ namespace SbxWizard.Libs.virtualbox
                 // leaves one chunk per machine plus an empty or whitespace tail.
                 foreach (string str in OutputText.Split('}'))
                 {
-                    if (string.IsNullOrEmpty(str))
+                    if (string.IsNullOrWhiteSpace(str))
                         continue;
                     // Takes the text between the first pair of double quotes, so "\"A00\" {...}"
                     // yields A00; a chunk without quotes adds an empty string.
@@ -181,8 +181,9 @@ namespace SbxWizard.Libs.virtualbox
         //Stop a specified VM
         public void StopVM(string sourcevm)
         {
-            // Up to three attempts to read the machine info; after three failures DicVMInfo keeps
-            // whatever an earlier call left, and may be null.
+            // Up to three attempts to read the machine info; after three failures DicVMInfo is
+            // empty, so the poweroff is sent and its failure reported.
+            DicVMInfo = new Dictionary<string, string>();
             for (int i = 0; i < 3; i++)
             {
                 try

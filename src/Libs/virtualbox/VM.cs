@@ -1156,7 +1156,7 @@ namespace SbxWizard.Libs.virtualbox
                     }
                     else
                     {
-                        return DefaultGwStr[0].Trim().Replace(@"Gateway:", "").ToUpper().Trim();
+                        return DefaultGwStr[0].Trim().Replace(@"DefaultGateway:", "").ToUpper().Trim();
                     }
                 }
             }

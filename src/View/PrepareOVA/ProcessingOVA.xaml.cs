@@ -333,13 +333,13 @@ namespace SbxWizard.View.PrepareOVA
                 // 将OVA 包装为tar格式
                 PluginCmds.WrapperDDDImage(tmpeOVAExportPath, ExportFileDIR, ExportOVA.DDDJsonFilePath);
 
-                // The rename and the temp-file cleanup share one catch, so a failure here is only
-                // logged. The export still counts as a success, and the later steps are skipped.
+                // A failed rename fails the export. The checksum move and the temp-file cleanup
+                // share one catch, so a failure there is only logged and the later steps are
+                // skipped.
+                _log.Info(string.Format("Rename {0} to {1}", tmpeTARName, ExportUserInputPath));
+                File.Move(tmpeTARName, ExportUserInputPath);
                 try
                 {
-                    _log.Info(string.Format("Rename {0} to {1}", tmpeTARName, ExportUserInputPath));
-                    File.Move(tmpeTARName, ExportUserInputPath);
-
                     //还有对应的sha文件要迁移
                     string OldShaFile = System.IO.Path.Combine(ExportFileDIR, System.IO.Path.GetFileName(tmpeOVAExportPath) + ".sha256");
                     // The checksum file takes the user path without its extension. For example,

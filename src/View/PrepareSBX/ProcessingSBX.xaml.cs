@@ -377,8 +377,8 @@ namespace SbxWizard.View.PrepareSBX
                 if (ex is VBoxManageException || ex is VBoxCancelException)
                 {
                     // A cancel (the VBoxCancelException itself, or a VBox failure while IsCancel is
-                    // still set) returns normally instead of rethrowing, so the inner worker
-                    // completes without an error.
+                    // still set) returns instead of rethrowing, so the inner worker completes as
+                    // cancelled, not as a success.
                     if (ex is VBoxCancelException || VBoxAPI.IsCancel)
                     {
                         _log.Info("Cancel the current job:" + ex.Message);
@@ -395,6 +395,7 @@ namespace SbxWizard.View.PrepareSBX
                                 _log.Info("End to delete the temp vm:" + TempVMName);
                             }
                         }
+                        e.Cancel = true;
                         return;
                     }
                 }
@@ -405,7 +406,7 @@ namespace SbxWizard.View.PrepareSBX
             finally
             {
                 VM oCleanupVM = new VM(vBoxManage);
-                if (oCleanupVM.VMInfo != null && oCleanupVM is WindowsVM)
+                if (SbxResult.osCategory == Results.OSCategory.Windows)
                 {
                     oCleanupVM.removeVAIPTNetwork();
                 }
@@ -700,13 +701,19 @@ namespace SbxWizard.View.PrepareSBX
                     }
 
                     // Moving past the current stage's deadline while work continues counts as a
-                    // timeout. The VM is shut down, and the run reports the timeout message.
+                    // timeout. The VM is shut down, the preparation worker is waited for, and the
+                    // run reports the timeout message.
                     if ((counter > CurrentProcessingDeadline) && worker_sbx.IsBusy)
                     {
                         string msgOutOfTime = Strings.UC_ProcessingSBX_Timeout_Error;
                         _log.Error(msgOutOfTime);
                         worker_sbx.CancelAsync(); // This step will trigger the terminal abortion flow by VBoxAPI.Terminal();
                         shutdown_vbox();
+                        while (worker_sbx.IsBusy)
+                        {
+                            Thread.Sleep(2000);
+                            AsycChangTbDetailStatus = "...";
+                        }
                         SbxWizard.View.ResultInfo.ProcessingResult.SbxResult.ErrMsg = msgOutOfTime;
                         break; // skip % waiting on time-out
                     }

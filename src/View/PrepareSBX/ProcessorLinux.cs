@@ -261,6 +261,7 @@ namespace SbxWizard.View.PrepareSBX
                         }
                     }
                 }
+                throw new ValidationException(Strings.Error_Prepare_Cannot_Connect_NAT_Network);
             }
             else if (oVM.networkType == NETWROKTYPE.BRIDGED)
             {
