@@ -106,8 +106,6 @@ namespace SbxWizard.Libs.virtualbox
                 output = x => { lock (listouttext) { OutputText = x; } };
             }
 
-            OutputText = string.Empty;
-
             int exitCode = 0;
             ProcessStartInfo pInfo = new System.Diagnostics.ProcessStartInfo();
             pInfo.UseShellExecute = false;
@@ -149,7 +147,7 @@ namespace SbxWizard.Libs.virtualbox
                     // Each pass sleeps 100 ms, so 600 passes is about one minute and timespan is
                     // in minutes, e.g. timespan 5 kills after about 3000 passes. A timespan of 0
                     // kills on the second pass, and a negative one kills on the first.
-                    if ((count > 600 * timespan))
+                    if (count > 600 * timespan)
                     {
                         proc.Kill();
                         _log.Error(string.Format("Timeout to execute cmd {0} {1},\n", exe, pInfo.Arguments));

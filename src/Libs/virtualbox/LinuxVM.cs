@@ -208,7 +208,7 @@ namespace SbxWizard.Libs.virtualbox
 
         public static bool recognize(string osType)
         {
-            System.Collections.Generic.List<string> supportedOS = new System.Collections.Generic.List<string>() {
+            System.Collections.Generic.List<string> recognizedOS = new System.Collections.Generic.List<string>() {
                 "linux",
                 "otherlinux",
                 "archlinux",
@@ -223,7 +223,7 @@ namespace SbxWizard.Libs.virtualbox
                 "xandros",
                 "oracle"
             };
-            if (supportedOS.Contains(getCleanOSType(osType))) return true;
+            if (recognizedOS.Contains(getCleanOSType(osType))) return true;
             return false;
         }
 

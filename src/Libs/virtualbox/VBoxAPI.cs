@@ -96,8 +96,8 @@ namespace SbxWizard.Libs.virtualbox
                     
                     //Time limit must larger than 0, so set to 1
                     r = base.Run(output, exe, 1, args);
-                    // On result -3 the VirtualBox service is killed before the next attempt.
-                    if (r == -3)
+                    // On a timeout the VirtualBox service is killed before the next attempt.
+                    if (r == CMD_TIMEOUT)
                     {
                         Terminal();
                     }

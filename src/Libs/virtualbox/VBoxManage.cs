@@ -100,10 +100,10 @@ namespace SbxWizard.Libs.virtualbox
                 // Runs VBoxManage a second time just to read the version; the natnets listing
                 // labels the name field "Name" from 7.0 on and "NetworkName" before.
                 Version v = new Version(Version);
-                string item = "NetworkName";
+                string nameKey = "NetworkName";
                 if (v.CompareTo(new Version("7.0")) >= 0)
                 {
-                    item = "Name";
+                    nameKey = "Name";
                 }
 
                 int iRet = Run(null, CommandPath, ARG_LIST_NATNETS);
@@ -120,7 +120,7 @@ namespace SbxWizard.Libs.virtualbox
                 {
                     // The key is compared untrimmed and case-sensitively, so it must start the
                     // line exactly as "Name" or "NetworkName".
-                    if(pair[0] == item )
+                    if(pair[0] == nameKey )
                     {
                         listnatnets.Add(pair[1].Trim());
                     }
@@ -168,14 +168,14 @@ namespace SbxWizard.Libs.virtualbox
         // discard a specified VM (Thaw a VM)
         public void DiscardVM(string sourcevm)
         {
-            string[] arg_control_stopvm =
+            string[] arg_discardstate =
             {
                 "discardstate", sourcevm /*A00*/
             };
 
             // The exit code is ignored, so discarding a machine that has no saved state does not
             // throw.
-            int iRet = Run(null, CommandPath, arg_control_stopvm);
+            Run(null, CommandPath, arg_discardstate);
         }
 
         //Stop a specified VM
@@ -194,24 +194,19 @@ namespace SbxWizard.Libs.virtualbox
                 {
                     continue;
                 }
-                catch (Exception)
-                {
-                    throw;
-                }
                 break;
             }
             
 
-            string[] constate = {"running","paused","stuck"};
+            string[] liveStates = {"running","paused","stuck"};
 
 
             // Only running, paused and stuck count as live; any other state, once quotes are
             // stripped, is reported as already stopped and no poweroff is sent.
-            if (DicVMInfo.ContainsKey("VMState") && !constate.Contains(DicVMInfo["VMState"].ToString().Replace("\"", "").ToLower()))
+            if (DicVMInfo.ContainsKey("VMState") && !liveStates.Contains(DicVMInfo["VMState"].Replace("\"", "").ToLower()))
             {
-                // Callers read OutputText for the result, so a stop that did nothing replaces the
-                // tool output with this message.
-                OutputText = null;
+                // Callers read OutputText for the result, so a stop that did nothing adds this
+                // message to the tool output.
                 OutputText = string.Format("{0} already stopped", sourcevm);
                 return;
             }
@@ -232,7 +227,6 @@ namespace SbxWizard.Libs.virtualbox
                 }
                 else
                 {
-                    OutputText = null;
                     OutputText = string.Format("{0} already stopped", sourcevm);
                 }
                 
@@ -257,12 +251,12 @@ namespace SbxWizard.Libs.virtualbox
         //Registervm a specified VM vboxfile
         public void Registervm(string vboxfile)
         {
-            string[] arg_control_unregister_vm =
+            string[] arg_registervm =
             {
                 "registervm", vboxfile /*A00*/
             };
 
-            int iRet = Run(null, CommandPath, arg_control_unregister_vm);
+            int iRet = Run(null, CommandPath, arg_registervm);
             if (iRet != 0)
             {
                 throw new VBoxManageException(string.Format("Failed to registervm {0}", vboxfile));
@@ -336,8 +330,7 @@ namespace SbxWizard.Libs.virtualbox
         // Clone a specifie VM
         public void CloneVM(string sourcevm)
         {
-            // tempvmid is never used; TempVMGuid holds a timestamp-based name, not a GUID.
-            Guid tempvmid = Guid.NewGuid();
+            // TempVMGuid holds a timestamp-based name, not a GUID.
             // The name has one-second resolution, so two clones in the same second get the same name.
             TempVMGuid = string.Format("VATool-{0:yyyyMMddHHmmss}", DateTime.Now);
 
@@ -358,7 +351,6 @@ namespace SbxWizard.Libs.virtualbox
         //Give a OVA and clone a VM
         public void ImportOVA(string sourcevm)
         {
-            Guid tempvmid = Guid.NewGuid();
             TempVMGuid = string.Format("VATool-{0:yyyyMMddHHmmss}", DateTime.Now);
 
             string[] arg_vm_import =
@@ -409,12 +401,12 @@ namespace SbxWizard.Libs.virtualbox
                 return;
 
             //& "C:\Program Files\Oracle\VirtualBox\VBoxManage" modifyvm "H0" --vram 32
-            string[] arg_control_stopvm =
+            string[] arg_modifyvm =
             {
                 "modifyvm", sourcevm /*A00*/, "--" + vmsetting.ModifyvmItem, vmsetting.Value
             };
 
-            int iRet = Run(null, CommandPath, arg_control_stopvm);
+            int iRet = Run(null, CommandPath, arg_modifyvm);
             if (iRet != 0)
             {
                 throw new VBoxManageException(string.Format("Failed to Apply {0} settings [--{1} {2}]", sourcevm, vmsetting.Item, vmsetting.Value));
@@ -433,14 +425,14 @@ namespace SbxWizard.Libs.virtualbox
             if (string.IsNullOrEmpty(hwitem.Value))
                 return;
 
-            string[] arg_control_stopvm =
+            string[] arg_setextradata =
             {
                 "setextradata", sourcevm, 
                 string.Format("VBoxInternal/Devices/{0}/0/Config/{1}",hwitem.Device,hwitem.Name),
                 (reset?"":hwitem.Value)
             };
 
-            int iRet = Run(null, CommandPath, arg_control_stopvm);
+            int iRet = Run(null, CommandPath, arg_setextradata);
             if (iRet != 0)
             {
                 throw new VBoxManageException(string.Format("Failed to Apply {0} hardware item [--{1} {2}]", sourcevm, hwitem.Name, hwitem.Value));
@@ -453,13 +445,13 @@ namespace SbxWizard.Libs.virtualbox
             if(string.IsNullOrEmpty(item))
                 return ;
 
-            string[] arg_control_stopvm =
+            string[] arg_setextradata =
             {
                 "setextradata", sourcevm, 
                 item,value 
             };
 
-            int iRet = Run(null, CommandPath, arg_control_stopvm);
+            int iRet = Run(null, CommandPath, arg_setextradata);
             if (iRet != 0)
             {
                 throw new VBoxManageException(string.Format("Failed to set {0} extradata {1} {2}]", sourcevm, item, value));
@@ -506,12 +498,12 @@ namespace SbxWizard.Libs.virtualbox
 
         public void RemoveCPUBrand( string sourcevm)
         {
-            string[] arg_control_stopvm =
+            string[] arg_cpuidremoveall =
             {
                 "modifyvm", sourcevm /*A00*/, "--cpuidremoveall"
             };
 
-            int iRet = Run(null, CommandPath, arg_control_stopvm);
+            int iRet = Run(null, CommandPath, arg_cpuidremoveall);
             if (iRet != 0)
             {
                 throw new VBoxManageException(string.Format("Failed to remove {0} cpu id", sourcevm));
@@ -522,13 +514,13 @@ namespace SbxWizard.Libs.virtualbox
         {
             foreach (string name in sharedfolders)
             {
-                string[] arg_control_stopvm =
+                string[] arg_remove_sharedfolder =
                 {
                     "sharedfolder", "remove", sourcevm, 
                     "--name",name
                 };
 
-                int iRet = Run(null, CommandPath, arg_control_stopvm);
+                int iRet = Run(null, CommandPath, arg_remove_sharedfolder);
                 if (iRet != 0)
                 {
                     throw new VBoxManageException(string.Format("Failed to remove {0} shared folder {1}", sourcevm,name));
@@ -546,7 +538,7 @@ namespace SbxWizard.Libs.virtualbox
                 {
                     ShowVMInfo(sourcevm);
 
-                    if (DicVMInfo.ContainsKey("VMState") && DicVMInfo["VMState"].ToString().Replace("\"", "").ToLower() == "poweroff")
+                    if (DicVMInfo.ContainsKey("VMState") && DicVMInfo["VMState"].Replace("\"", "").ToLower() == "poweroff")
                     {
                         // Waits after poweroff is seen before returning true.
                         Thread.Sleep(1000 * 10);
@@ -554,7 +546,7 @@ namespace SbxWizard.Libs.virtualbox
                     }
 
                     // to handle VM saved state configures when app user saved a VM state previouslly
-                    if (DicVMInfo.ContainsKey("VMState") && DicVMInfo["VMState"].ToString().Replace("\"", "").ToLower() == "saved")
+                    if (DicVMInfo.ContainsKey("VMState") && DicVMInfo["VMState"].Replace("\"", "").ToLower() == "saved")
                     {
                         // A saved state is discarded and the loop checks again without pressing
                         // the power button.
@@ -566,9 +558,9 @@ namespace SbxWizard.Libs.virtualbox
 
                     // app sometimes cannot get correct VM state, so we send & press "Power Button" at first
                     Thread.Sleep(2000);
-                    string[] arg_control_stopvm = { "controlvm", sourcevm, "acpipowerbutton" };
+                    string[] arg_acpipowerbutton = { "controlvm", sourcevm, "acpipowerbutton" };
                     // The power button result is ignored; the guest may not respond to it.
-                    var iRet = Run(null, CommandPath, 5, arg_control_stopvm);
+                    Run(null, CommandPath, 5, arg_acpipowerbutton);
 
                     // Only in the last round (i equal to 9) is a hard poweroff added after the
                     // power button.
@@ -581,10 +573,6 @@ namespace SbxWizard.Libs.virtualbox
                 catch (VBoxManageException)
                 {
 
-                }
-                catch (Exception)
-                {
-                    throw;
                 }
             }
             return false;
@@ -780,12 +768,12 @@ namespace SbxWizard.Libs.virtualbox
         // Add Nat network
         public void AddNATNetwork(string netname, string c_area_ip_range)
         {
-            string[] arg_remove_nat =
+            string[] args_add_natnetwork =
             {
                 "natnetwork", "add", "--netname", netname, "--network", c_area_ip_range + "/24","--enable"
             };
 
-            int iRet = Run(null, CommandPath, arg_remove_nat);
+            int iRet = Run(null, CommandPath, args_add_natnetwork);
             if (iRet != 0)
             {
                 throw new VBoxManageException(string.Format("Failed to add natnetwork {0}", netname));

@@ -1371,7 +1371,7 @@ namespace SbxWizard.Libs.virtualbox
             if (isRunning())
             {
                 _log.Error(name + " cannot power off");
-                throw new SbxWizard.Libs.virtualbox.VMExcepstion.ValidationException(string.Format("Unable to power off {0}, the sandbox validation was unsuccessful.", name));
+                throw new ValidationException(string.Format("Unable to power off {0}, the sandbox validation was unsuccessful.", name));
             }
         }
 
@@ -1550,8 +1550,7 @@ namespace SbxWizard.Libs.virtualbox
                     if (cpuBrand.Length == 47)
                     {
                         char[] chars = cpuBrand.ToCharArray();
-                        string[] eaxVal = new string[] { "80000002", "80000003", "80000004" };
-                        string[] ecxVal = new string[] { "eax", "ebx", "ecx", "edx" };
+                        string[] leaves = new string[] { "80000002", "80000003", "80000004" };
 
                         var cpuidDic = new Dictionary<string, List<string>>();
                         // Characters go out in groups of four. 47 characters make 12 groups, the
@@ -1563,22 +1562,19 @@ namespace SbxWizard.Libs.virtualbox
 
                             // Each CPUID leaf takes four groups (16 characters). i = 0..12 maps to
                             // leaf 80000002, i = 16..28 to 80000003, and i = 32..44 to 80000004.
-                            var eax = eaxVal[i / 4 / 4];
-                            // The register cycles eax, ebx, ecx, edx within each leaf. For
-                            // example, i = 20 is group 5, and 5 % 4 = 1 selects ebx.
-                            var ecx = ecxVal[(i / 4) % 4];
+                            // Within a leaf the groups fill eax, ebx, ecx and edx in turn.
+                            var leaf = leaves[i / 4 / 4];
 
                             // The bytes are reversed so the first character lands in the low byte
                             // of the register value. "Inte" becomes hex 65746e49 once the dashes
                             // are stripped.
                             var cpuID = BitConverter.ToString(new List<char>(chars).GetRange(i, count).Select(c => (byte)c).Reverse().ToArray());
-                            //build dict
 
-                            if (!cpuidDic.ContainsKey(eax))
+                            if (!cpuidDic.ContainsKey(leaf))
                             {
-                                cpuidDic[eax] = new List<string>();
+                                cpuidDic[leaf] = new List<string>();
                             }
-                            cpuidDic[eax].Add(cpuID.ToString().Replace("-", string.Empty).ToLower());
+                            cpuidDic[leaf].Add(cpuID.Replace("-", string.Empty).ToLower());
                         }
 
                         oVBoxManage.ApplyCPUBrand(VMName, cpuidDic);
