@@ -15,8 +15,8 @@ namespace SbxWizard.Libs.sandbox
         /// </summary>
         public override string GenerateDetailReport()
         {
-            string reportPath = GetReportPath(); ;
-            slatingline = "--------------------------------------------------------------------------------------------------------------------------------";
+            string reportPath = GetReportPath();
+            separatorLine = "--------------------------------------------------------------------------------------------------------------------------------";
 
             // Delete the file if it exists.
             if (File.Exists(reportPath))
@@ -35,7 +35,7 @@ namespace SbxWizard.Libs.sandbox
                     int slistItemLen = 35;
                     int slistValLen = 45;
                     sw.WriteLine("3. " + Resources.Strings.Report_Item_Linux_System_Settings);
-                    sw.WriteLine(slatingline);
+                    sw.WriteLine(separatorLine);
 
                     // Required settings are listed first, then optional ones.
                     foreach (var validation in SbxResult.requiredSystemSettingsValidations.Concat(SbxResult.optionalSystemSettingsValidations))
@@ -50,7 +50,7 @@ namespace SbxWizard.Libs.sandbox
                     int slistItemPackageLen = 50;
                     int slistValPackageLen = 50;
                     sw.WriteLine("4." + Resources.Strings.Report_Item_Linux_Package);
-                    sw.WriteLine(slatingline);
+                    sw.WriteLine(separatorLine);
                     sw.WriteLine(String.Format(slistPackageFormatString, TanslateCharWidth(SbxResult.OSType.Label, slistItemPackageLen), TanslateCharWidth(SbxResult.OSType.Value, slistValPackageLen), SbxResult.OSType.Message));
 
                     foreach (var validation in SbxResult.requiredPackagesValidations)

@@ -18,7 +18,7 @@ namespace SbxWizard.Libs.sandbox
             List<string> result = new List<string>();
             foreach(string el in officeVers)
             {
-                Results.Validation officeAppValidation = (Results.Validation)(instance.GetType().GetProperty("MSOffice" + el)).GetValue(instance, null);
+                Results.Validation officeAppValidation = (Results.Validation)instance.GetType().GetProperty(MSOffice + el).GetValue(instance, null);
                 if (officeAppValidation.Valid)
                 {
                     result.Add(el);

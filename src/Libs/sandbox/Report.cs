@@ -12,7 +12,7 @@ using System.Text;
 namespace SbxWizard.Libs.sandbox
 {
     /// <summary>
-    /// Base for the text and JSON reports built from one Results object; subclasses set slatingline
+    /// Base for the text and JSON reports built from one Results object; subclasses set separatorLine
     /// and write their sections after the shared header.
     /// </summary>
     public abstract class Report
@@ -24,7 +24,7 @@ namespace SbxWizard.Libs.sandbox
             this.SbxResult = SbxResult;
         }
 
-        protected string slatingline;
+        protected string separatorLine;
         public abstract string GenerateDetailReport();
 
         /// <summary>
@@ -35,8 +35,8 @@ namespace SbxWizard.Libs.sandbox
         {
             get
             {
-                string strExeFolder = Directory.GetCurrentDirectory();
-                string logPath = Path.Combine(strExeFolder, "log");
+                string currentDirectory = Directory.GetCurrentDirectory();
+                string logPath = Path.Combine(currentDirectory, "log");
                 if (!Directory.Exists(logPath))
                 {
                     Directory.CreateDirectory(logPath);
@@ -122,16 +122,16 @@ namespace SbxWizard.Libs.sandbox
         }
 
         /// <summary>
-        /// Writes the title, overview and hardware sections. slatingline must be set by the caller
+        /// Writes the title, overview and hardware sections. separatorLine must be set by the caller
         /// first, otherwise WriteLine(null) writes only an empty line where the separator should
         /// be.
         /// </summary>
         public void GenerateDetailReportHeader(StreamWriter sw)
         {
-            sw.WriteLine(slatingline);
+            sw.WriteLine(separatorLine);
             sw.WriteLine(String.Format("{0}(TM) Virtual Analyzer Image Preparation Tool", Strings.CompanyName));
             sw.WriteLine(Strings.Report_Item_Detailed_Log);
-            sw.WriteLine(slatingline);
+            sw.WriteLine(separatorLine);
             // WriteLine of Environment.NewLine emits two line breaks, leaving one blank line
             // between sections.
             sw.WriteLine(Environment.NewLine);
@@ -141,7 +141,7 @@ namespace SbxWizard.Libs.sandbox
             int valLen = 45;
 
             sw.WriteLine(Strings.Report_Item_Overview);
-            sw.WriteLine(slatingline);
+            sw.WriteLine(separatorLine);
             sw.WriteLine(String.Format(headerFormatString, TanslateCharWidth(Strings.Report_Item_Result, itemLen), SbxResult.IsSuccess ? Strings.Report_Item_Preparation_Success : Strings.Report_Item_Preparation_UnSuccess));
             if (!SbxResult.IsSuccess)
             {
@@ -166,7 +166,7 @@ namespace SbxWizard.Libs.sandbox
             int slistItemLen = 35;
             int slistValLen = 45;
             sw.WriteLine(Strings.Report_Item_HW);
-            sw.WriteLine(slatingline);
+            sw.WriteLine(separatorLine);
 
             foreach (var vmset in SbxResult.CurrentVMSettings)
             {
@@ -226,12 +226,12 @@ namespace SbxWizard.Libs.sandbox
                         imageInfo.created_by = "VAIPT";
                         imageInfo.description = string.Empty;
 
-                        DataContractJsonSerializer JS = new DataContractJsonSerializer(imageInfo.GetType());
-                        MemoryStream stream1 = new MemoryStream();
-                        JS.WriteObject(stream1, imageInfo);
+                        DataContractJsonSerializer serializer = new DataContractJsonSerializer(imageInfo.GetType());
+                        MemoryStream jsonStream = new MemoryStream();
+                        serializer.WriteObject(jsonStream, imageInfo);
                         // The serializer writes UTF-8 bytes, decoded here and rewritten through
                         // the UTF-8 writer.
-                        sw.WriteLine(Encoding.UTF8.GetString(stream1.ToArray()));
+                        sw.WriteLine(Encoding.UTF8.GetString(jsonStream.ToArray()));
                     }
                     catch (Exception ex)
                     {

@@ -52,8 +52,7 @@ namespace SbxWizard.Libs.sandbox
             {
                 try
                 {
-                    List<Results.Validation> retValues = new List<Results.Validation>();
-                    retValues = Softwares;
+                    List<Results.Validation> retValues = Softwares;
                     foreach (Results.Validation v in retValues)
                     {
                         String keyWord = "Office";

@@ -158,51 +158,51 @@ namespace SbxWizard.Libs.sandbox
         /// Every Microsoft office row uses the same label. They are told apart only by their
         /// property name, which MSofficeApps and ValidateSandbox resolve by reflection.
         /// </summary>
-        private Validation _msoffice2003 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msexcel2003 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msppt2003 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msword2003 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _mspub2003 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msoffice2007 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msexcel2007 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msppt2007 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msword2007 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _mspub2007 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msoffice2010 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msexcel2010 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msppt2010 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msword2010 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _mspub2010 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msoffice2013 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msexcel2013 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msppt2013 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msword2013 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _mspub2013 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msoffice2016 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msexcel2016 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msppt2016 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msword2016 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _mspub2016 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msoffice2019 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msexcel2019 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msppt2019 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msword2019 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _mspub2019 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msoffice2021 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msexcel2021 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msppt2021 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msword2021 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _mspub2021 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msoffice2024 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msexcel2024 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msppt2024 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msword2024 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _mspub2024 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msoffice365 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msexcel365 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msppt365 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _msword365 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
-        private Validation _mspub365 = new Validation(Strings.Report_SW_Office, Category.Software | (Category.OfficeApp), Severity.SERIOUS);
+        private Validation _msoffice2003 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msexcel2003 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msppt2003 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msword2003 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _mspub2003 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msoffice2007 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msexcel2007 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msppt2007 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msword2007 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _mspub2007 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msoffice2010 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msexcel2010 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msppt2010 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msword2010 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _mspub2010 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msoffice2013 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msexcel2013 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msppt2013 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msword2013 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _mspub2013 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msoffice2016 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msexcel2016 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msppt2016 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msword2016 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _mspub2016 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msoffice2019 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msexcel2019 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msppt2019 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msword2019 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _mspub2019 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msoffice2021 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msexcel2021 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msppt2021 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msword2021 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _mspub2021 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msoffice2024 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msexcel2024 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msppt2024 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msword2024 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _mspub2024 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msoffice365 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msexcel365 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msppt365 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _msword365 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
+        private Validation _mspub365 = new Validation(Strings.Report_SW_Office, Category.Software | Category.OfficeApp, Severity.SERIOUS);
         private Validation _office = new Validation(Strings.Report_SW_Office, Category.Software, Severity.SERIOUS);
 
         private Validation _wpswps = new Validation(Strings.Report_SW_Office, Category.Software, Severity.SERIOUS);
@@ -500,10 +500,10 @@ namespace SbxWizard.Libs.sandbox
         {
             get
             {
-                Dictionary<string, Validation> MSofficeApps = new Dictionary<string, Validation>();
-                if (MSofficeApps.Count() == 0)
+                Dictionary<string, Validation> apps = new Dictionary<string, Validation>();
+                if (apps.Count() == 0)
                 {
-                    List<string> MSOfficeApps = new List<string>
+                    List<string> appPrefixes = new List<string>
                     { 
                         OfficeConsts.MSOffice,
                         OfficeConsts.MSExcel, 
@@ -513,15 +513,15 @@ namespace SbxWizard.Libs.sandbox
                     };
                     foreach (string ver in OfficeConsts.officeVers)
                     {
-                        foreach (string app in MSOfficeApps)    //Office, Excel, Ppt, Word, Pub
+                        foreach (string app in appPrefixes)    //Office, Excel, Ppt, Word, Pub
                         { 
-                            string validationPresentLevel = app + ver;
-                            Validation prop = (Validation)typeof(Results).GetProperty(validationPresentLevel).GetValue(this, null);
-                            MSofficeApps.Add(validationPresentLevel, prop);
+                            string propertyName = app + ver;
+                            Validation validation = (Validation)typeof(Results).GetProperty(propertyName).GetValue(this, null);
+                            apps.Add(propertyName, validation);
                         }
                     }
                 }
-                return MSofficeApps;
+                return apps;
             }
         }
 
@@ -994,7 +994,7 @@ namespace SbxWizard.Libs.sandbox
                 // comparisons below. It throws if nothing follows the "bitlocker-" prefix.
                 bitlockerStatus = bitlockerStatus[0].ToString().ToUpper() + bitlockerStatus.Substring(1);
             }
-            Validation bitlocker = (Validation)GetType().GetProperty("BitLocker").GetValue(this, null);
+            Validation bitlocker = BitLocker;
             bitlocker.Value = bitlockerStatus;
 
             // Every status except Unsupported counts as BitLocker support, including Unknown.
@@ -1123,7 +1123,7 @@ namespace SbxWizard.Libs.sandbox
             }
             else if(LinuxSystemSettings.CheckedResult != null)
             {
-                var invalidatedItems = requiredSystemSettingsValidations.Where(validation => !(bool)validation.Valid).Select(validation => validation.Label).ToList();
+                var invalidatedItems = requiredSystemSettingsValidations.Where(validation => !validation.Valid).Select(validation => validation.Label).ToList();
                 LinuxSystemSettings.Value = Strings.UC_ProcessingSBX_Unconfigured_System_Settings_Instruction;
                 // Only a failing SERIOUS setting is listed as an error. The row is still marked
                 // invalid for WARNING-only failures.
@@ -1144,8 +1144,8 @@ namespace SbxWizard.Libs.sandbox
             // two groups.
             List<Validation> packageRegularValidation = requiredPackagesValidations.Except(packageDebugInfoVaildation).ToList();
 
-            List<Validation> packageDebugInfoNotInstalled = packageDebugInfoVaildation.Where(validation => !(bool)validation.Valid).ToList();
-            List<Validation> packageRegularNotInstalled = packageRegularValidation.Where(validation => !(bool)validation.Valid).ToList();
+            List<Validation> packageDebugInfoNotInstalled = packageDebugInfoVaildation.Where(validation => !validation.Valid).ToList();
+            List<Validation> packageRegularNotInstalled = packageRegularValidation.Where(validation => !validation.Valid).ToList();
 
             // With no packages reported, both package rows stay unchecked. They then add no error
             // but still make the overall result false.
@@ -1282,7 +1282,7 @@ namespace SbxWizard.Libs.sandbox
                 string[] item = info.Replace("officeApp-", "").Split(':');
                 // The result is the property-name prefix of the matched app, for example
                 // "MSExcel".
-                string email = getOfficeAppName(item[0]);
+                string appPrefix = getOfficeAppName(item[0]);
                 string version = getMSOfficeVersion(item[0]);
                 string manufacturer = getOfficeManufacturer(item[0]);       
                 if (item.Count() == 2)
@@ -1294,26 +1294,26 @@ namespace SbxWizard.Libs.sandbox
                             // This falls back to the suite row for that version when the app is
                             // not recognized. The property names must equal OfficeConsts prefix
                             // plus version, for example "MSOffice2016".
-                            validationItem = (Validation)this.GetType().GetProperty("MSOffice" + version).GetValue(this, null);    //default 
-                            if (!string.IsNullOrEmpty(email))
+                            validationItem = (Validation)this.GetType().GetProperty(OfficeConsts.MSOffice + version).GetValue(this, null);    //default 
+                            if (!string.IsNullOrEmpty(appPrefix))
                             {
-                                validationItem = (Validation)this.GetType().GetProperty(email + version).GetValue(this, null);
+                                validationItem = (Validation)this.GetType().GetProperty(appPrefix + version).GetValue(this, null);
                             }
                         }
                     }
                     else if (manufacturer == "Kingsoft")
                     {
                         // versions for WPS Office applications are not validated
-                        if (!string.IsNullOrEmpty(email))
+                        if (!string.IsNullOrEmpty(appPrefix))
                         {
                             // WPS rows are shared across versions, so the last matching entry
                             // wins.
-                            validationItem = (Validation)this.GetType().GetProperty(email).GetValue(this, null);
+                            validationItem = (Validation)this.GetType().GetProperty(appPrefix).GetValue(this, null);
                         }
                     }
                     else
                     {
-                        validationItem = (Validation)this.GetType().GetProperty("Office").GetValue(this, null);
+                        validationItem = Office;
                     }
                     validationItem.Value = item[0];
                     validationItem.isSkipped = false;
@@ -1775,7 +1775,7 @@ namespace SbxWizard.Libs.sandbox
                     // A passing row is checked in this order: skipped, then activation OK, then
                     // message, then "Installed". Because isActivation defaults to true, a row
                     // reports " OK" unless a validator cleared it.
-                    if ((bool)Valid)
+                    if (Valid)
                     {
                         if (isSkipped)
                         {

@@ -19,8 +19,8 @@ namespace SbxWizard.Libs.sandbox
         /// </summary>
         public override string GenerateDetailReport()
         {
-            string reportPath = GetReportPath(); ;
-            slatingline = "---------------------------------------------------------------------------------------------------------------";
+            string reportPath = GetReportPath();
+            separatorLine = "---------------------------------------------------------------------------------------------------------------";
 
             // Delete the file if it exists.
             if (File.Exists(reportPath))
@@ -40,7 +40,7 @@ namespace SbxWizard.Libs.sandbox
                     int slistItemLen = 35;
                     int slistValLen = 45;
                     sw.WriteLine(Strings.Report_Item_Win_App);
-                    sw.WriteLine(slatingline);
+                    sw.WriteLine(separatorLine);
                     sw.WriteLine(String.Format(slistFormatString, TanslateCharWidth(SbxResult.OSType.Label, slistItemLen), TanslateCharWidth(SbxResult.OSType.Value, slistValLen), SbxResult.OSType.Message));
 
                     // When Office is valid or any version is installed, only the label is written
