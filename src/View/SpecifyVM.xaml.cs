@@ -143,12 +143,12 @@ namespace SbxWizard.View
             mWorker = new BackgroundWorker();
             // The completed handler calls CancelAsync when listing fails.
             mWorker.WorkerSupportsCancellation = true;
-            mWorker.DoWork += new DoWorkEventHandler(processingSBX_DoWork);
-            mWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(mWorker_sbx_RunWorkerCompleted);
+            mWorker.DoWork += new DoWorkEventHandler(listVMs_DoWork);
+            mWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(listVMs_RunWorkerCompleted);
             mWorker.RunWorkerAsync();
         }
 
-        private void processingSBX_DoWork(object sender, DoWorkEventArgs e)
+        private void listVMs_DoWork(object sender, DoWorkEventArgs e)
         {
             // DoWork runs off the UI thread, and SelectVM_Loaded touches controls, so it is
             // marshalled back with Dispatcher.Invoke, which blocks the worker until it returns.
@@ -158,7 +158,7 @@ namespace SbxWizard.View
             }));
         }
 
-        private void mWorker_sbx_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void listVMs_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if ((e.Error != null) || (e.Cancelled))
             {

@@ -79,7 +79,7 @@ namespace SbxWizard.View.PrepareSBX
                 stageInterval[processingStage] = value;
                 // Number of SleepTime slices in the current stage. For example, Import gives 48000
                 // / 2000 = 24 slices of 2 s.
-                splitTimes = (int)stageInterval[processingStage] / sleepTime;
+                splitTimes = stageInterval[processingStage] / sleepTime;
             }
         }
 
@@ -193,13 +193,13 @@ namespace SbxWizard.View.PrepareSBX
             this.processingStage++;
             // Recomputes the slice count for the new stage. Stepping past Activation indexes
             // beyond the end of stageInterval.
-            splitTimes = (int)stageInterval[processingStage] / sleepTime;
+            splitTimes = stageInterval[processingStage] / sleepTime;
         }
 
         public void prevStage()
         {
             this.processingStage--;
-            splitTimes = (int)stageInterval[processingStage] / sleepTime;
+            splitTimes = stageInterval[processingStage] / sleepTime;
         }
 
         //call me manually before any sleep function
@@ -208,7 +208,7 @@ namespace SbxWizard.View.PrepareSBX
             // Restarts the schedule at Import, so the first deadline window is 0 to 49 percent
             // with 24 slices.
             processingStage = (int)Stage.Import;
-            splitTimes = (int)stageInterval[processingStage] / sleepTime;
+            splitTimes = stageInterval[processingStage] / sleepTime;
         }
 
         public Results SbxResult
@@ -311,7 +311,7 @@ namespace SbxWizard.View.PrepareSBX
                 }
 
                 ProcessorBase processor = null;
-                VM oWorkaround = null;
+                VM guestVM = null;
                 vBoxManage.ShowVMInfo(TempVMName);
                 String VMOSType = VM.retrieveOSType(vBoxManage.DicVMInfo);
                 AsycChangTbDetailStatus = Strings.Prepare_Sbx_CheckVMType;
@@ -319,9 +319,9 @@ namespace SbxWizard.View.PrepareSBX
 
                 if (WindowsVM.recognize(VMOSType))
                 {
-                    oWorkaround = new WindowsVM(vBoxManage, TempVMName);
+                    guestVM = new WindowsVM(vBoxManage, TempVMName);
 
-                    processor = new ProcessorWindows(oWorkaround);
+                    processor = new ProcessorWindows(guestVM);
                     SbxResult.osCategory = Results.OSCategory.Windows;
                     // A Skip retry keeps the OS that its activation run read.
                     if (!SbxResult.IsSkipActivation)
@@ -334,8 +334,8 @@ namespace SbxWizard.View.PrepareSBX
                     // find out specify linux distro
                     if (LinuxVM.support(VMOSType))
                     {
-                        oWorkaround = new LinuxVM(vBoxManage, TempVMName);
-                        processor = new ProcessorLinux(oWorkaround);
+                        guestVM = new LinuxVM(vBoxManage, TempVMName);
+                        processor = new ProcessorLinux(guestVM);
                     }
                     else
                     {
@@ -492,7 +492,6 @@ namespace SbxWizard.View.PrepareSBX
             oVM.ISOFile = Plugin.ActivationISOFile;
             try
             {
-                // 480 seconds, which is 8 minutes, as the inline note states.
                 oVM.VM_ActChk(480); // limit to 8 mins
             }
             catch (Exception)
@@ -718,10 +717,10 @@ namespace SbxWizard.View.PrepareSBX
                         break; // skip % waiting on time-out
                     }
                     #endregion
-                }    //stage loop
+                }
 
                 mWorker.ReportProgress(100);
-            }//Stage scope
+            }
 
         }
 

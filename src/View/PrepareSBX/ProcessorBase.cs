@@ -214,13 +214,13 @@ namespace SbxWizard.View.PrepareSBX
             //Apply stoage
             try
             {
-                ProcessingSBX._log.Info(string.Format("Start to apply {0} storage controller to {1}", oVM.VMName, "IDE"));               
+                ProcessingSBX._log.Info(string.Format("Start to apply {0} storage controller to {1}", oVM.VMName, VM.IDE));               
                 oVM.applyStorages();
-                ProcessingSBX._log.Info(string.Format("Success to apply {0} storage controller to {1}", oVM.VMName, "IDE"));
+                ProcessingSBX._log.Info(string.Format("Success to apply {0} storage controller to {1}", oVM.VMName, VM.IDE));
             }
             catch (Exception ex)
             {
-                ProcessingSBX._log.Error(string.Format("Fails to apply {0} storage controller to {1}", oVM.VMName, "IDE"));
+                ProcessingSBX._log.Error(string.Format("Fails to apply {0} storage controller to {1}", oVM.VMName, VM.IDE));
                 ProcessingSBX._log.Error(ex.Message);
                 processSBX.SbxResult.IsVMSettingError = true;
          
@@ -248,7 +248,7 @@ namespace SbxWizard.View.PrepareSBX
                 ProcessingSBX._log.Error(ex.Message);
                 processSBX.SbxResult.IsVMSettingError = true;
 
-                if (ex is SbxWizard.Libs.virtualbox.VMExcepstion.ThirdPartyException)
+                if (ex is ThirdPartyException)
                 {
                     throw new ValidationException(Strings.Vbox_Error_FindSupport);
                 }

@@ -90,7 +90,7 @@ namespace SbxWizard.View.PrepareSBX
 
             removeSSHForwardingRule();
 
-            ProcessingSBX.vBoxManage.AddNATForwardingRule(processSBX.TempVMName, port, 22);
+            ProcessingSBX.vBoxManage.AddNATForwardingRule(processSBX.TempVMName, port, SSHinfo.SSHPORT);
         }
 
         private void InsertCentosISOPath()
@@ -234,9 +234,9 @@ namespace SbxWizard.View.PrepareSBX
                         try
                         {
                             addSSHForwardingRule(port);
-                            if (tryConnectVM("127.0.0.1", port))
+                            if (tryConnectVM(SSHinfo.LOCALHOST, port))
                             {
-                                SSHinfo.host = processSBX.SbxResult.SSHip = "127.0.0.1";
+                                SSHinfo.host = processSBX.SbxResult.SSHip = SSHinfo.LOCALHOST;
                                 SSHinfo.port = processSBX.SbxResult.SSHport = port;
 
                                 ProcessingSBX._log.Debug("NAT Mode Connection Success");
@@ -364,6 +364,6 @@ namespace SbxWizard.View.PrepareSBX
             }
 
         }
+        #endregion
     }
 }
-#endregion

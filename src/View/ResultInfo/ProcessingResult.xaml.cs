@@ -55,7 +55,7 @@ namespace SbxWizard.View.ResultInfo
         }
 
         /// <summary>
-        /// Initializes a new instance of the Processingresult class.
+        /// Initializes a new instance of the ProcessingResult class.
         /// </summary>
         public ProcessingResult()
         {
